@@ -1,0 +1,185 @@
+namespace CaptureWork
+{
+    using Microsoft.VisualC;
+	using System;
+	using System.Drawing.Imaging;
+	using System.Threading;
+	using ReadWriteWork;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Settings are written from the UI thread while capture runs on its own thread and in timer
+    /// callbacks.
+    /// </summary>
+    public class Work
+    {
+		public int rate;
+        public int rateAuto;
+        public int jpegQuality;
+		public int jpegQualityAuto;
+        public int jpegQualityLevel;
+		public int chkJpegSize;
+		public int frames;
+
+        private static int testCnt = 0;
+        private static int busyWait = 0;
+        private static int devBusyCnt = 0;
+        private string strFileMemory;
+        private unsafe void* hFileMem;
+        private unsafe void* hMemShare;
+        private unsafe void* pBufMem;
+        private uint initWidth;
+        private uint initHeight;
+        private Mutex mutex;
+        private AutoResetEvent evt;
+        public Thread writeTh;
+        public System.Timers.Timer timer;
+        public unsafe USBDrvCtl* usbDrvctl;
+        private Thread oThread_r;
+
+        [DllImport("user32.dll", EntryPoint="EnumDisplaySettingsW", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true)]
+        [MethodImpl(MethodImplOptions.ForwardRef)]
+        private static extern unsafe bool EnumDisplaySettingsW(char* lpszDeviceName, uint iModeNum, _devicemodeW* lpDevMode);
+        [MethodImpl(MethodImplOptions.ForwardRef), DllImport("user32.dll", EntryPoint="EnumDisplayDevicesW", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true)]
+        private static extern unsafe bool EnumDisplayDevicesW(char* lpDevice, uint iDevNum, _DISPLAY_DEVICEW* lpDisplayDevice, uint dwFlags);
+        [DllImport("user32.dll", EntryPoint="ChangeDisplaySettingsExW", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true), MethodImpl(MethodImplOptions.ForwardRef)]
+        private static extern unsafe int ChangeDisplaySettingsExW(char* lpszDeviceName, _devicemodeW* lpDevMode, HWND__* hwnd, uint dwflags, void* lParam);
+        [MethodImpl(MethodImplOptions.ForwardRef), DllImport("IntelIJL.dll", EntryPoint="ijlGetLibVersion", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true)]
+        private static extern IntPtr ijlGetLibVersion();
+        [DllImport("IntelIJL.dll", EntryPoint="ExIjlInit", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true), MethodImpl(MethodImplOptions.ForwardRef)]
+        private static extern int ExIjlInit();
+        [DllImport("IntelIJL.dll", EntryPoint="ExIjlFree", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true), MethodImpl(MethodImplOptions.ForwardRef)]
+        private static extern int ExIjlFree();
+        [DllImport("IntelIJL.dll", EntryPoint="ExIjlWrite", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true), MethodImpl(MethodImplOptions.ForwardRef)]
+        private static extern unsafe int ExIjlWrite(int width, int height, IntPtr buffer, byte* JpegBuffer, int typeio, int subsampling, int jquality);
+		/// <summary>
+		/// Allocates raw memory and then constructs through Module1.nb. If nb throws, the finally
+		/// frees the memory. On success, usbDrvctl owns the result, which is null if allocation
+		/// returned null.
+		/// </summary>
+		public unsafe void DoStart()
+		{
+			USBDrvCtl* dummyDiv = (USBDrvCtl*) Module1.@new((uint) 1);
+			bool constructed = false;
+			USBDrvCtl* created;
+			try
+			{
+				created = (dummyDiv == null) ? null : Module1.nb(dummyDiv);
+				constructed = true;
+			}
+			finally
+			{
+				if(!constructed)
+				{
+					Module1.delete((void*)dummyDiv);
+				}
+			}
+			this.usbDrvctl = created;
+		}
+		/// <summary>
+		/// Each interval is rounded down, so the real rate is never below the requested one: 10
+		/// gives 93 ms, which is about 10.75 fps. Rates not listed leave the interval unchanged.
+		/// </summary>
+		public void rateIntervalSet(int set_rate)
+		{
+			switch(set_rate)
+			{
+				case 5:
+					timer.Interval = 200;	//5.0000fps
+					break;
+				case 10:
+					timer.Interval = 93;	//10.7526fps
+					break;
+				case 15:
+					timer.Interval = 61;	//16.39344fps
+					break;
+				case 20:
+					timer.Interval = 46;	//21.73913fps
+					break;
+				case 24:
+					timer.Interval = 40; 	//25.0000fps
+					break;
+				case 25:
+					timer.Interval = 39; 	//25.64102fps
+					break;
+				case 30:
+					timer.Interval = 31;	//32.25806fps
+					break;
+			}
+		}
+
+		/// <summary>
+		/// Only a thread in the Running state is aborted; a thread that is waiting or sleeping is
+		/// left alone.
+		/// </summary>
+		public void ReadThreadStop()
+		{
+			if(oThread_r != null && oThread_r.ThreadState == System.Threading.ThreadState.Running) 
+			{
+				oThread_r.Abort();
+			}
+		}
+		public unsafe void InitMemoryFile() 
+		{
+			// Cleared first so that a failed step leaves pBufMem null. Each later step runs only
+			// if the handle before it is non-null.
+			this.pBufMem = (void*)0;
+
+			System.IntPtr memFileName = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strFileMemory);
+			this.hFileMem = (void*)Module1.CreateFileW((char*)memFileName.ToPointer(), 0xc0000000, 3, null, 4, 0x80, null);
+			
+			if(this.hFileMem != null) 
+			{
+				// The mapping size 0x1000000 is 16,777,216 bytes (16 MiB).
+				this.hMemShare = (void*)Module1.CreateFileMappingW(this.hFileMem, null, 4, 0, 0x1000000, null);
+			}
+			if(this.hMemShare != null) 
+			{
+				this.pBufMem = Module1.MapViewOfFile(this.hMemShare, 4, 0, 0, 0);
+			}
+		}
+		public unsafe void CloseMemoryFile()
+		{
+			void* pActive = null;
+
+			// Released in reverse order of creation: the view is unmapped before the mapping and
+			// file handles are closed.
+			pActive = pBufMem;
+			if(pActive != null)
+			{
+				Module1.UnmapViewOfFile(pActive);
+			}
+			pActive = hMemShare;
+			if(pActive != null)
+			{
+				Module1.CloseHandle(pActive);
+			}
+			pActive = hFileMem;
+			if(pActive != null) 
+			{
+				Module1.CloseHandle(pActive);
+			}
+		}
+		//---------------------------------------------------------
+		private static ImageCodecInfo GetEncoderInfo(String MimeType)
+		{
+			// Returns the first encoder whose MIME type matches exactly, or null if none does.
+			int j;
+			ImageCodecInfo ici = null;
+			ImageCodecInfo[] encoders;
+			encoders = ImageCodecInfo.GetImageEncoders();
+
+			if (ici == null)
+				for (j = 0; j < encoders.Length; ++j) 
+				{
+					if (encoders[j].MimeType == MimeType)
+						ici = encoders[j];
+					if (ici != null)
+						break;
+				}
+
+			return ici;
+		}
+	}
+}
