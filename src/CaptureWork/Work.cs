@@ -37,6 +37,9 @@ namespace CaptureWork
         public System.Timers.Timer timer;
         public unsafe USBDrvCtl* usbDrvctl;
         private Thread oThread_r;
+        private WorkRW workRW;
+        private static readonly int[] rateSteps = { 5, 10, 15, 20, 24, 25, 30 };
+        private static readonly int[] qualitySteps = { 50, 65, 80 };
 
         [DllImport("user32.dll", EntryPoint="EnumDisplaySettingsW", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true)]
         [MethodImpl(MethodImplOptions.ForwardRef)]
@@ -53,6 +56,148 @@ namespace CaptureWork
         private static extern int ExIjlFree();
         [DllImport("IntelIJL.dll", EntryPoint="ExIjlWrite", CharSet=CharSet.Auto, CallingConvention=CallingConvention.Cdecl, BestFitMapping=true), MethodImpl(MethodImplOptions.ForwardRef)]
         private static extern unsafe int ExIjlWrite(int width, int height, IntPtr buffer, byte* JpegBuffer, int typeio, int subsampling, int jquality);
+		public Work()
+		{
+			rate = 24;
+			jpegQuality = 80;
+			jpegQualityLevel = 1;
+			chkJpegSize = 81920;
+			frames = 24;
+			strFileMemory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "USBSubmonitor.dat");
+			mutex = new Mutex();
+			evt = new AutoResetEvent(true);
+		}
+		/// <summary>
+		/// Attaches the mirror display with the primary display's size, or detaches it.
+		/// </summary>
+		public unsafe void MirrorDriver(bool attach)
+		{
+			_devicemodeW dm = new _devicemodeW();
+			dm.dmSize = (ushort)sizeof(_devicemodeW);
+			EnumDisplaySettingsW(null, 0xffffffff, &dm);	// ENUM_CURRENT_SETTINGS
+			initWidth = dm.dmPelsWidth;
+			initHeight = dm.dmPelsHeight;
+
+			_DISPLAY_DEVICEW dd = new _DISPLAY_DEVICEW();
+			dd.cb = (uint)sizeof(_DISPLAY_DEVICEW);
+			for(uint i = 0; EnumDisplayDevicesW(null, i, &dd, 0); i++)
+			{
+				if((dd.StateFlags & 8) != 0)	// DISPLAY_DEVICE_MIRRORING_DRIVER
+				{
+					dm.dmFields = 0x1c0020;	// DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_POSITION
+					dm.dmBitsPerPel = 32;
+					dm.dmPositionX = 0;
+					dm.dmPositionY = 0;
+					dm.dmPelsWidth = attach ? initWidth : 0;
+					dm.dmPelsHeight = attach ? initHeight : 0;
+					ChangeDisplaySettingsExW(dd.DeviceName, &dm, null, 0x10000001, null);	// CDS_UPDATEREGISTRY | CDS_NORESET
+					ChangeDisplaySettingsExW(null, null, null, 0, null);
+					break;
+				}
+			}
+		}
+		/// <summary>
+		/// Capture thread: encodes the memory file into the WorkRW each time evt is set, until
+		/// CapEnd is cleared. Ends at once with no device or no mapped memory.
+		/// </summary>
+		public unsafe void DoCapture()
+		{
+			WorkRW rw = new WorkRW();
+			rw.hHandle = (usbDrvctl == null) ? null : usbDrvctl->Open();
+			if(rw.hHandle != null && pBufMem != null)
+			{
+				ExIjlInit();
+				rw.Buffer = (byte*)Module1.@new(initWidth * initHeight * 4);
+				workRW = rw;
+				while(timer == null && Module1.CapEnd == 1)
+				{
+					Thread.Sleep(1);
+				}
+				if(Module1.CapEnd == 1)
+				{
+					timer.Start();
+				}
+				while(Module1.CapEnd == 1)
+				{
+					if(evt.WaitOne(100))
+					{
+						mutex.WaitOne();
+						// IJL_JBUFF_WRITEWHOLEIMAGE
+						int size = ExIjlWrite((int)initWidth, (int)initHeight, (IntPtr)pBufMem, rw.Buffer, 9, jpegQualityLevel, jpegQuality);
+						rw.ByteToDo = (size > 0) ? (uint)size : 0;
+						mutex.ReleaseMutex();
+					}
+				}
+				ExIjlFree();
+				mutex.WaitOne();
+				workRW = null;
+				Module1.delete(rw.Buffer);
+				mutex.ReleaseMutex();
+			}
+			if(rw.hHandle != null)
+			{
+				usbDrvctl->Close(rw);
+			}
+			timer = null;
+			Module1.Started = 0;
+		}
+		/// <summary>
+		/// Each timer tick writes the ready frame to the device. Auto rate and Auto quality step
+		/// down when the device is busy or a frame is over chkJpegSize, and up after frames good
+		/// frames in a row.
+		/// </summary>
+		public unsafe void WriteTm(object sender, System.Timers.ElapsedEventArgs e)
+		{
+			if(!mutex.WaitOne(0))
+			{
+				devBusyCnt++;
+				testCnt = 0;
+				if(rateAuto == 1)
+				{
+					rate = Step(rateSteps, rate, -1);
+					rateIntervalSet(rate);
+				}
+				return;
+			}
+			if(busyWait > 0)
+			{
+				busyWait--;
+			}
+			else if(workRW != null && workRW.ByteToDo > 0)
+			{
+				usbDrvctl->Write(workRW);
+				if(workRW.ByteToDo > chkJpegSize)
+				{
+					busyWait = (int)workRW.ByteToDo / chkJpegSize;
+					testCnt = 0;
+					if(jpegQualityAuto == 1)
+					{
+						jpegQuality = Step(qualitySteps, jpegQuality, -1);
+					}
+				}
+				else if(++testCnt >= frames)
+				{
+					testCnt = 0;
+					if(rateAuto == 1)
+					{
+						rate = Step(rateSteps, rate, 1);
+						rateIntervalSet(rate);
+					}
+					if(jpegQualityAuto == 1)
+					{
+						jpegQuality = Step(qualitySteps, jpegQuality, 1);
+					}
+				}
+				workRW.ByteToDo = 0;
+			}
+			mutex.ReleaseMutex();
+			evt.Set();
+		}
+		private static int Step(int[] steps, int value, int by)
+		{
+			int i = Array.IndexOf(steps, value) + by;
+			return steps[Math.Max(0, Math.Min(steps.Length - 1, i))];
+		}
 		/// <summary>
 		/// Allocates raw memory and then constructs through Module1.nb. If nb throws, the finally
 		/// frees the memory. On success, usbDrvctl owns the result, which is null if allocation

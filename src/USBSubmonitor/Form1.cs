@@ -36,6 +36,20 @@ namespace USBSubmonitor
 		private string strJpegQuality;
 		private string strFrames;
 
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new Form1());
+		}
+		public Form1()
+		{
+			InitializeComponent();
+			work = new Work();
+			work.DoStart();
+			strRate = "24";
+			strJpegQuality = "80";
+			strFrames = "24";
+		}
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
@@ -126,8 +140,8 @@ namespace USBSubmonitor
 
 		public void startCapture()
 		{
-			// Started stays 1 after this, so a second call does nothing. CapEnd is set to 1 here
-			// and cleared by the stop item.
+			// Started stays 1 until the capture thread ends, so a call while capture runs does
+			// nothing. CapEnd is set to 1 here and cleared by the stop item.
 			if(Module1.Started == 0)
 			{
 				Module1.Started = 1;
@@ -164,6 +178,23 @@ namespace USBSubmonitor
 				timer.Enabled = false;
 				timer.Close();
 			}
+		}
+
+		private void exitToolStripMenuItem_Click(object sender, System.EventArgs e)
+		{
+			this.Close();
+		}
+
+		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+		{
+			sToolStripMenuItem_Click(sender, e);
+			if(thread != null)
+			{
+				thread.Join();
+			}
+			work.MirrorDriver(false);
+			work.CloseMemoryFile();
+			SystemTray.Visible = false;
 		}
 
 		private void settingToolStripMenuItem_Click(object sender, System.EventArgs e)
