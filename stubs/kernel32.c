@@ -88,27 +88,19 @@ int CloseHandle(handle *h)
 	return 1;
 }
 
+/* Only the device is written to: one frame, whole, written aside and then renamed over the last. */
 int WriteFile(handle *h, const void *buffer, uint32_t count, uint32_t *written, void *overlapped)
 {
-	ssize_t n;
-	if (!h->screen) {
-		n = write(h->fd, buffer, count);
-	} else {
-		/* One frame, whole: written aside, then renamed over the last one. */
-		char part[4100];
-		snprintf(part, sizeof part, "%s~", h->screen);
-		int fd = open(part, O_WRONLY | O_CREAT | O_TRUNC, 0644);
-		if (fd < 0)
-			return 0;
-		n = write(fd, buffer, count);
-		close(fd);
-		const char *kbps = getenv("USBSUBMONITOR_KBPS");
-		if (kbps && atof(kbps) > 0)
-			usleep((useconds_t)(count / (atof(kbps) * 1024) * 1e6));
-		if (rename(part, h->screen) != 0)
-			return 0;
-	}
-	if (written)
-		*written = n < 0 ? 0 : (uint32_t)n;
-	return n == (ssize_t)count;
+	char part[4100];
+	snprintf(part, sizeof part, "%s~", h->screen);
+	int fd = open(part, O_WRONLY | O_CREAT | O_TRUNC, 0644);
+	if (fd < 0)
+		return 0;
+	ssize_t n = write(fd, buffer, count);
+	close(fd);
+	const char *kbps = getenv("USBSUBMONITOR_KBPS");
+	if (kbps && atof(kbps) > 0)
+		usleep((useconds_t)(count / (atof(kbps) * 1024) * 1e6));
+	*written = n < 0 ? 0 : (uint32_t)n;
+	return n == (ssize_t)count && rename(part, h->screen) == 0;
 }

@@ -18,7 +18,6 @@
 /* Offsets of DEVMODEW and DISPLAY_DEVICEW members, as in Windows. */
 #define DM_WIDTH(dm) (*(uint32_t *)((char *)(dm) + 172))
 #define DM_HEIGHT(dm) (*(uint32_t *)((char *)(dm) + 176))
-#define DM_BITS(dm) (*(uint32_t *)((char *)(dm) + 168))
 #define DD_NAME(dd) ((uint16_t *)((char *)(dd) + 4))
 #define DD_FLAGS(dd) (*(uint32_t *)((char *)(dd) + 324))
 
@@ -77,7 +76,6 @@ int EnumDisplaySettingsW(const uint16_t *device, uint32_t mode, void *dm)
 		return 0;
 	DM_WIDTH(dm) = DisplayWidth(d, DefaultScreen(d));
 	DM_HEIGHT(dm) = DisplayHeight(d, DefaultScreen(d));
-	DM_BITS(dm) = 32;
 	XCloseDisplay(d);
 	return 1;
 }
