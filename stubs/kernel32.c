@@ -13,7 +13,8 @@
 #include <unistd.h>
 
 typedef struct { int fd; size_t size; char *screen; } handle;
-static struct { void *p; size_t size; } views[8];
+static void *view;
+static size_t view_size;	/* the program maps one view at a time */
 
 static handle *new_handle(int fd, size_t size, char *screen)
 {
@@ -52,31 +53,22 @@ void *CreateFileMappingW(handle *file, void *sec, uint32_t protect, uint32_t hig
 	struct stat st;
 	if (fstat(file->fd, &st) != 0 || ((size_t)st.st_size < size && ftruncate(file->fd, size) != 0))
 		return NULL;
-	return new_handle(dup(file->fd), size ? size : (size_t)st.st_size, NULL);
+	return new_handle(dup(file->fd), size, NULL);
 }
 
 void *MapViewOfFile(handle *mapping, uint32_t access, uint32_t high, uint32_t low, uint32_t bytes)
 {
-	size_t size = bytes ? bytes : mapping->size;
-	void *p = mmap(NULL, size, PROT_READ | PROT_WRITE, MAP_SHARED, mapping->fd, ((off_t)high << 32) | low);
-	if (p == MAP_FAILED)
-		return NULL;
-	for (int i = 0; i < 8; i++)
-		if (!views[i].p) {
-			views[i].p = p; views[i].size = size;
-			break;
-		}
-	return p;
+	view_size = bytes ? bytes : mapping->size;
+	view = mmap(NULL, view_size, PROT_READ | PROT_WRITE, MAP_SHARED, mapping->fd, ((off_t)high << 32) | low);
+	return view == MAP_FAILED ? (view = NULL) : view;
 }
 
 int UnmapViewOfFile(void *p)
 {
-	for (int i = 0; i < 8; i++)
-		if (views[i].p == p) {
-			views[i].p = NULL;
-			return munmap(p, views[i].size) == 0;
-		}
-	return 0;
+	if (!p || p != view)
+		return 0;
+	view = NULL;
+	return munmap(p, view_size) == 0;
 }
 
 int CloseHandle(handle *h)

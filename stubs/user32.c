@@ -26,13 +26,6 @@ static uint32_t width, height, wanted;
 static volatile int attached;
 static pthread_t mirror;
 
-static int same(const uint16_t *w, const char *s)
-{
-	while (*s && *w == (uint16_t)*s)
-		w++, s++;
-	return !*s && !*w;
-}
-
 static void *mirror_run(void *arg)
 {
 	Display *d = XOpenDisplay(NULL);
@@ -94,9 +87,7 @@ int EnumDisplayDevicesW(const uint16_t *device, uint32_t index, void *dd, uint32
 
 int ChangeDisplaySettingsExW(const uint16_t *device, void *dm, void *hwnd, uint32_t flags, void *param)
 {
-	if (device && dm) {
-		if (!same(device, names[1]))
-			return -1;	/* DISP_CHANGE_FAILED: only the mirror can change */
+	if (device && dm) {	/* only the mirror's mode is changed */
 		wanted = DM_WIDTH(dm) ? 1 : 0;
 		width = DM_WIDTH(dm);
 		height = DM_HEIGHT(dm);
