@@ -273,6 +273,11 @@ namespace CaptureWork
 
 			System.IntPtr memFileName = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strFileMemory);
 			this.hFileMem = (void*)Module1.CreateFileW((char*)memFileName.ToPointer(), 0xc0000000, 3, null, 4, 0x80, null);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(memFileName);
+			if(this.hFileMem == (void*)-1)	// INVALID_HANDLE_VALUE
+			{
+				this.hFileMem = null;
+			}
 			
 			if(this.hFileMem != null) 
 			{
