@@ -47,9 +47,10 @@ namespace USBSubmonitor
 		}
 		public frmSetting()
 		{
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(frmSetting));
 			InitializeComponent();
 			this.rate = "24";
-			this.jpegQuality = "80";
+			this.jpegQuality = resources.GetString("cmbJpegQuality.Items3");
 			this.frames = "24";
 		}
 		private void InitializeComponent()
