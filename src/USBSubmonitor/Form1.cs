@@ -12,7 +12,7 @@ namespace USBSubmonitor
 		private System.Windows.Forms.NotifyIcon SystemTray;
 		private System.Windows.Forms.ContextMenuStrip mnuSystemTray;
 		private System.Windows.Forms.ToolStripMenuItem startToolStripMenuItem;
-		private System.Windows.Forms.ToolStripMenuItem sToolStripMenuItem;
+		private System.Windows.Forms.ToolStripMenuItem stopToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem settingToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem versionToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
@@ -57,7 +57,7 @@ namespace USBSubmonitor
 			this.SystemTray = new System.Windows.Forms.NotifyIcon(this.components);
 			this.mnuSystemTray = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.startToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.sToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.stopToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.settingToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.versionToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -74,7 +74,7 @@ namespace USBSubmonitor
 			// 
 			this.mnuSystemTray.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.startToolStripMenuItem,
-            this.sToolStripMenuItem,
+            this.stopToolStripMenuItem,
             this.settingToolStripMenuItem,
             this.versionToolStripMenuItem,
             this.exitToolStripMenuItem});
@@ -87,11 +87,11 @@ namespace USBSubmonitor
 			resources.ApplyResources(this.startToolStripMenuItem, "startToolStripMenuItem");
 			this.startToolStripMenuItem.Click += new System.EventHandler(this.startToolStripMenuItem_Click);
 			// 
-			// sToolStripMenuItem
+			// stopToolStripMenuItem
 			// 
-			this.sToolStripMenuItem.Name = "sToolStripMenuItem";
-			resources.ApplyResources(this.sToolStripMenuItem, "sToolStripMenuItem");
-			this.sToolStripMenuItem.Click += new System.EventHandler(this.sToolStripMenuItem_Click);
+			this.stopToolStripMenuItem.Name = "stopToolStripMenuItem";
+			resources.ApplyResources(this.stopToolStripMenuItem, "stopToolStripMenuItem");
+			this.stopToolStripMenuItem.Click += new System.EventHandler(this.stopToolStripMenuItem_Click);
 			// 
 			// settingToolStripMenuItem
 			// 
@@ -168,7 +168,7 @@ namespace USBSubmonitor
 			startCapture();
 		}
 
-		private void sToolStripMenuItem_Click(object sender, System.EventArgs e)
+		private void stopToolStripMenuItem_Click(object sender, System.EventArgs e)
 		{
 			// Closing the timer ends further WriteTm calls.
 			Module1.ExitEnd = 1;
@@ -187,7 +187,7 @@ namespace USBSubmonitor
 
 		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			sToolStripMenuItem_Click(sender, e);
+			stopToolStripMenuItem_Click(sender, e);
 			if(thread != null)
 			{
 				thread.Join();

@@ -137,7 +137,7 @@ namespace USBSubmonitor.Tests
 				Click(form, "startToolStripMenuItem");
 				Assert.Same(thread, Get<Thread>(form, "thread"));
 
-				Click(form, "sToolStripMenuItem");
+				Click(form, "stopToolStripMenuItem");
 				Assert.True(thread.Join(5000));
 				Assert.Equal(0, Module1.Started);
 				File.Delete(Frame);
