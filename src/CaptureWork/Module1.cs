@@ -23,7 +23,7 @@ public static unsafe class Module1
 	/// <summary>
 	/// Constructs a USBDrvCtl in place; it has no data members to set.
 	/// </summary>
-	public static USBDrvCtl* nb(USBDrvCtl* p)
+	public static USBDrvCtl* constructUSBDrvCtl(USBDrvCtl* p)
 	{
 		return p;
 	}

@@ -199,25 +199,25 @@ namespace CaptureWork
 			return steps[Math.Max(0, Math.Min(steps.Length - 1, i))];
 		}
 		/// <summary>
-		/// Allocates raw memory and then constructs through Module1.nb. If nb throws, the finally
-		/// frees the memory. On success, usbDrvctl owns the result, which is null if allocation
-		/// returned null.
+		/// Allocates raw memory and then constructs through Module1.constructUSBDrvCtl. If that
+		/// throws, the finally frees the memory. On success, usbDrvctl owns the result, which is null
+		/// if allocation returned null.
 		/// </summary>
 		public unsafe void DoStart()
 		{
-			USBDrvCtl* dummyDiv = (USBDrvCtl*) Module1.@new((uint) 1);
+			USBDrvCtl* memory = (USBDrvCtl*) Module1.@new(1);
 			bool constructed = false;
 			USBDrvCtl* created;
 			try
 			{
-				created = (dummyDiv == null) ? null : Module1.nb(dummyDiv);
+				created = (memory == null) ? null : Module1.constructUSBDrvCtl(memory);
 				constructed = true;
 			}
 			finally
 			{
 				if(!constructed)
 				{
-					Module1.delete((void*)dummyDiv);
+					Module1.delete(memory);
 				}
 			}
 			this.usbDrvctl = created;
