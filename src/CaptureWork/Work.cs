@@ -269,10 +269,10 @@ namespace CaptureWork
 		{
 			// Cleared first so that a failed step leaves pBufMem null. Each later step runs only
 			// if the handle before it is non-null.
-			this.pBufMem = (void*)0;
+			this.pBufMem = null;
 
 			System.IntPtr memFileName = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strFileMemory);
-			this.hFileMem = (void*)Module1.CreateFileW((char*)memFileName.ToPointer(), 0xc0000000, 3, null, 4, 0x80, null);
+			this.hFileMem = Module1.CreateFileW((char*)memFileName.ToPointer(), 0xc0000000, 3, null, 4, 0x80, null);
 			System.Runtime.InteropServices.Marshal.FreeHGlobal(memFileName);
 			if(this.hFileMem == (void*)-1)	// INVALID_HANDLE_VALUE
 			{
@@ -282,7 +282,7 @@ namespace CaptureWork
 			if(this.hFileMem != null) 
 			{
 				// The mapping size 0x1000000 is 16,777,216 bytes (16 MiB).
-				this.hMemShare = (void*)Module1.CreateFileMappingW(this.hFileMem, null, 4, 0, 0x1000000, null);
+				this.hMemShare = Module1.CreateFileMappingW(this.hFileMem, null, 4, 0, 0x1000000, null);
 			}
 			if(this.hMemShare != null) 
 			{
@@ -291,24 +291,19 @@ namespace CaptureWork
 		}
 		public unsafe void CloseMemoryFile()
 		{
-			void* pActive = null;
-
 			// Released in reverse order of creation: the view is unmapped before the mapping and
 			// file handles are closed.
-			pActive = pBufMem;
-			if(pActive != null)
+			if(pBufMem != null)
 			{
-				Module1.UnmapViewOfFile(pActive);
+				Module1.UnmapViewOfFile(pBufMem);
 			}
-			pActive = hMemShare;
-			if(pActive != null)
+			if(hMemShare != null)
 			{
-				Module1.CloseHandle(pActive);
+				Module1.CloseHandle(hMemShare);
 			}
-			pActive = hFileMem;
-			if(pActive != null) 
+			if(hFileMem != null) 
 			{
-				Module1.CloseHandle(pActive);
+				Module1.CloseHandle(hFileMem);
 			}
 		}
 		//---------------------------------------------------------
@@ -320,14 +315,13 @@ namespace CaptureWork
 			ImageCodecInfo[] encoders;
 			encoders = ImageCodecInfo.GetImageEncoders();
 
-			if (ici == null)
-				for (j = 0; j < encoders.Length; ++j) 
-				{
-					if (encoders[j].MimeType == MimeType)
-						ici = encoders[j];
-					if (ici != null)
-						break;
-				}
+			for (j = 0; j < encoders.Length; ++j) 
+			{
+				if (encoders[j].MimeType == MimeType)
+					ici = encoders[j];
+				if (ici != null)
+					break;
+			}
 
 			return ici;
 		}
